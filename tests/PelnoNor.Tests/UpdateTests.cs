@@ -29,6 +29,8 @@ public class UpdateTests : IDisposable
         File.Copy(Path.Combine(BinDir, "RallevexMain-" + version, "RallevexMain.exe"), Path.Combine(folder, "RallevexMain.exe"));
     }
 
+    private static string VersionOf(string folder) => FileVersionInfo.GetVersionInfo(Path.Combine(folder, "RallevexMain.exe")).ProductVersion;
+
     private static string LogFile => Path.Combine(LogFolder, "Rallevex Log " + DateTime.Now.ToString("MMM_dd") + ".log");
 
     private static long LogLength() => File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
@@ -44,9 +46,10 @@ public class UpdateTests : IDisposable
 
     private static void Xdotool(string arguments)
     {
-        var xdotool = Process.Start(new ProcessStartInfo("timeout", "20 xdotool " + arguments) { UseShellExecute = false });
+        var xdotool = Process.Start(new ProcessStartInfo("timeout", "20 xdotool " + arguments) { UseShellExecute = false, RedirectStandardError = true });
+        var err = xdotool.StandardError.ReadToEnd();
         xdotool.WaitForExit();
-        Assert.True(xdotool.ExitCode == 0, "xdotool " + arguments);
+        Assert.True(xdotool.ExitCode == 0, "xdotool " + arguments + err);
     }
 
     // Starts the updater, waits for each dialog by its title and answers it with keys, and returns what it logged.
@@ -60,15 +63,23 @@ public class UpdateTests : IDisposable
         };
         start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(_dir, "xdg");
         using (var updater = Process.Start(start))
-        {
-            foreach (var (title, keys) in dialogs)
-                Xdotool($"search --sync --name \"^{title}$\" sleep 0.5 {keys}");
-            if (!updater.WaitForExit(30000))
+            try
             {
-                updater.Kill();
-                Assert.Fail("PelnoNor.exe did not end");
+                foreach (var (title, keys) in dialogs)
+                {
+                    Xdotool($"search --sync --name \"^{title}$\"");
+                    System.Threading.Thread.Sleep(500);
+                    Xdotool(keys); // sent to the window under the pointer, where the dialog stands
+                }
             }
-        }
+            finally
+            {
+                if (!updater.WaitForExit(30000))
+                {
+                    updater.Kill();
+                    Assert.Fail("PelnoNor.exe did not end");
+                }
+            }
         return LogSince(length);
     }
 
@@ -92,9 +103,9 @@ public class UpdateTests : IDisposable
 
         var log = Run(new[] { "RallevexMain.exe", "-D:Initial Catalog=Demo;", "Password=secret", "--keep" });
 
-        Assert.Equal("2.0.0", FileVersionInfo.GetVersionInfo(Path.Combine(Install, "RallevexMain.exe")).ProductVersion);
+        Assert.Equal("2.0.0", VersionOf(Install));
         var archive = Path.Combine(Install, "_archive", "1-0-0");
-        Assert.Equal("1.0.0", FileVersionInfo.GetVersionInfo(Path.Combine(archive, "RallevexMain.exe")).ProductVersion);
+        Assert.Equal("1.0.0", VersionOf(archive));
         Assert.True(File.Exists(Path.Combine(archive, "Old.dll")) && !File.Exists(Path.Combine(Install, "Old.dll")));
         Assert.Equal("config", File.ReadAllText(Path.Combine(archive, "Rallevex.config")));
         var versionLines = File.ReadAllLines(Path.Combine(Install, "RallevexVersion.txt"));
@@ -116,7 +127,7 @@ public class UpdateTests : IDisposable
         var log = Run(new[] { "RallevexMain.exe", "database=Demo" });
 
         Assert.Contains("TempFolder : " + Path.Combine(Data, "Temp") + Environment.NewLine, log);
-        Assert.Equal("2.0.0", FileVersionInfo.GetVersionInfo(Path.Combine(Install, "RallevexMain.exe")).ProductVersion);
+        Assert.Equal("2.0.0", VersionOf(Install));
         Assert.Equal("2.0.0\t" + Environment.NewLine, WaitForStarted(Install));
     }
 
@@ -149,7 +160,7 @@ public class UpdateTests : IDisposable
         var log = Run(new[] { "RallevexMain.exe", "-D:Initial Catalog=Demo;" }, ("Operation terminated", "key Return"));
 
         Assert.EndsWith("Update stopped: operations in '" + DemoTemp + "' failed" + Environment.NewLine, log);
-        Assert.Equal("1.0.0", FileVersionInfo.GetVersionInfo(Path.Combine(Install, "RallevexMain.exe")).ProductVersion);
+        Assert.Equal("1.0.0", VersionOf(Install));
         Assert.False(File.Exists(Path.Combine(Install, "New.dll")));
         Assert.False(File.Exists(Path.Combine(Install, "RallevexMain.started.txt")));
     }
@@ -178,7 +189,7 @@ public class UpdateTests : IDisposable
             ("Select a folder with RallevexMain.exe inside", $"type \"{Path.Combine(picked, "RallevexMain.exe")}\""),
             ("Select a folder with RallevexMain.exe inside", "key Return"));
 
-        Assert.Equal("2.0.0", FileVersionInfo.GetVersionInfo(Path.Combine(picked, "RallevexMain.exe")).ProductVersion);
+        Assert.Equal("2.0.0", VersionOf(picked));
         Assert.True(File.Exists(Path.Combine(picked, "_archive", "1-0-0", "RallevexMain.exe")));
         Assert.True(File.Exists(Path.Combine(picked, "RallevexVersion.txt")));
         Assert.False(File.Exists(Path.Combine(Install, "RallevexMain.exe")));
