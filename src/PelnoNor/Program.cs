@@ -56,6 +56,7 @@ namespace ObvoZa
                     Logger.log("Update stopped: no file '" + _updateInfo.ExeName + "' in '" + _updateInfo.ExePath + "'");
                     return;
                 }
+                _updateInfo.ExePath = Path.GetDirectoryName(_updateInfo.ExeLocation);
 
                 _splashForm = new FrmSplash("Installing New Version");
                 if (!_updateInfo.ExeName.Contains("RallevexEDIService"))
