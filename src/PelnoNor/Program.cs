@@ -279,14 +279,14 @@ namespace ObvoZa
                 }
                 
                 try { File.Copy(fileFullPath,currentFilelocation, true); }
-                catch
+                catch (Exception copyError)
                 {
                     try {
                         var currentPath = Path.Combine(_updateInfo.ExePath, Path.GetFileNameWithoutExtension(currentFilelocation) + _updateInfo.CurrentInstalledVersion + Path.GetExtension(currentFilelocation));
                         File.Move(currentFilelocation, currentPath);
                         File.Copy(fileFullPath, currentFilelocation, true);
                     }
-                    catch { }
+                    catch { throw copyError; }
                 }
 
 	           _updateInfo.NewVersions.Add(fileFullPath);
@@ -329,9 +329,9 @@ namespace ObvoZa
         private static string ExtractDBNameFromArg(string arg)
         {
             if (arg.Contains("Catalog"))
-                return Regex.Match(Regex.Match(arg, "Catalog=.*;").Value, "=.*;").Value.Trim(new char[] { '=', ';' });
+                return Regex.Match(Regex.Match(arg, "Catalog=[^;]*;").Value, "=.*;").Value.Trim(new char[] { '=', ';' });
             else if (arg.Contains("database"))
-                return Regex.Match(Regex.Match(arg, "database=.*;{0,1}").Value, "=.*;{0,1}").Value.Trim(new char[] { '=', ';' });
+                return Regex.Match(Regex.Match(arg, "database=[^;]*;{0,1}").Value, "=.*;{0,1}").Value.Trim(new char[] { '=', ';' });
 
             return string.Empty;
         }

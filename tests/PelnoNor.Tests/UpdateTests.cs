@@ -101,7 +101,7 @@ public class UpdateTests : IDisposable
         File.WriteAllText(Path.Combine(Install, "Old.dll"), "old");
         CopyStandIn("2.0.0", DemoTemp);
 
-        var log = Run(new[] { "RallevexMain.exe", "-D:Initial Catalog=Demo;", "Password=secret", "--keep" });
+        var log = Run(new[] { "RallevexMain.exe", "-D:Initial Catalog=Demo;Integrated Security=True;", "Password=secret", "--keep" });
 
         Assert.Equal("2.0.0", VersionOf(Install));
         var archive = Path.Combine(Install, "_archive", "1-0-0");
@@ -115,7 +115,7 @@ public class UpdateTests : IDisposable
         Assert.Contains("Password=*****", log);
         Assert.DoesNotContain("secret", log);
         Assert.Contains("Update finished successfully", log);
-        Assert.Equal("2.0.0\t-D:Initial Catalog=Demo;\t--keep" + Environment.NewLine, WaitForStarted(Install));
+        Assert.Equal("2.0.0\t-D:Initial Catalog=Demo;Integrated Security=True;\t--keep" + Environment.NewLine, WaitForStarted(Install));
     }
 
     [Fact]
@@ -157,7 +157,7 @@ public class UpdateTests : IDisposable
         Directory.CreateDirectory(DemoTemp);
         File.WriteAllText(Path.Combine(DemoTemp, "New.dll"), "new");
 
-        var log = Run(new[] { "RallevexMain.exe", "-D:Initial Catalog=Demo;" }, ("Operation terminated", "key Return"));
+        var log = Run(new[] { "RallevexMain.exe", "database=Demo;Trusted_Connection=True" }, ("Operation terminated", "key Return"));
 
         Assert.EndsWith("Update stopped: operations in '" + DemoTemp + "' failed" + Environment.NewLine, log);
         Assert.Equal("1.0.0", VersionOf(Install));
