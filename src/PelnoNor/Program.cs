@@ -205,8 +205,8 @@ namespace ObvoZa
             {
                 stillNot = notFoundCounter++ > 0 ? "still" : "";
                 
-                var message = $"{targetFile} is {stillNot} not found in\n\n{@selectedDirectory}.\n\nWould you like to select the Rallevex install folder which contains {targetFile}?";
-                fileExt = System.IO.Path.GetExtension(targetFile);
+                var message = $"{targetFile} is {stillNot} not found in\n\n{selectedDirectory}.\n\nWould you like to select the Rallevex install folder which contains {targetFile}?";
+                fileExt = Path.GetExtension(targetFile);
                 
                 if (MessageBox.Show(message, "File was not found", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.No)
                 {
