@@ -16,7 +16,7 @@ namespace ObvoZa
                 message = new string('-', 80);
 
             var date = DateTime.Now;
-            string logFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Rallevex Ltd");
+            string logFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Rallevex Ltd");
             if (!Directory.Exists(logFolder))
                 Directory.CreateDirectory(logFolder);
 

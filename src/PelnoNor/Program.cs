@@ -68,7 +68,7 @@ namespace ObvoZa
 
                 _splashForm.progressBar1.PerformStep();
                 _updateInfo.CurrentInstalledVersion = FileVersionInfo.GetVersionInfo(_updateInfo.ExeLocation).ProductVersion.Replace(".", "-");
-                _updateInfo.BackupBasePath = Path.Combine(_updateInfo.ExePath ?? throw new InvalidOperationException(), @"_archive");
+                _updateInfo.BackupBasePath = Path.Combine(_updateInfo.ExePath ?? throw new InvalidOperationException(), "_archive");
                 Directory.CreateDirectory(_updateInfo.BackupBasePath);
                 _updateInfo.BackupPath = Path.Combine(_updateInfo.BackupBasePath, _updateInfo.CurrentInstalledVersion);
 
